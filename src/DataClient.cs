@@ -220,6 +220,7 @@ namespace DataClient
                 KillThread(tConnectThread, ref ConnectThreadStatus, "Connect");
                 KillThread(tDataRecvThread, ref RecvThreadStatus, "Recv");
                 KillThread(tDataSendThread, ref SendThreadStatus, "Send");
+                KillThread(tKeepAliveThread, ref KeepAliveThreadStatus, "Keep Alive");
                 ShutdownConnection();
 
                 if (OnGUIEvent != null)
