@@ -18,13 +18,15 @@ namespace DataClient.Tests
     {
         private static readonly IPAddress ServerAddress = IPAddress.Parse("127.0.0.2");
         private StringWriter serverLog = new StringWriter();
+        private TextWriter serverOutput;
         private Stubs.DataServer server;
         private CDataClient client;
         private ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 
         public CDataClientTests()
         {
-            server = new Stubs.DataServer(ServerAddress, 38004, 38005, TextWriter.Synchronized(serverLog));
+            serverOutput = TextWriter.Synchronized(serverLog);
+            server = new Stubs.DataServer(ServerAddress, 38004, 38005, serverOutput);
             server.Start();
         }
 
@@ -80,9 +82,16 @@ namespace DataClient.Tests
             Assert.True(condition(), string.Join(",", events));
         }
 
+        private string ServerLog()
+        {
+            // The synchronized writer locks itself while the server writes.
+            lock (serverOutput)
+                return serverLog.ToString();
+        }
+
         private string[] ServerLinesFrom(int start)
         {
-            return serverLog.ToString().Substring(start).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return ServerLog().Substring(start).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         [Fact]
@@ -110,11 +119,11 @@ namespace DataClient.Tests
         {
             Connect(false);
             client.SendData();
-            WaitFor(() => serverLog.ToString().Contains("InitialValues"), 2000);
+            WaitFor(() => ServerLog().Contains("InitialValues"), 2000);
             Assert.Equal(new[] { "client 127.0.0.1 connected", "KeepAlive = True", "Count = 1", "ByteArrayTest = 09-08", "InitialValues = True" }, ServerLinesFrom(0));
             Assert.Equal(new[] { "sent KeepAlive", "sent Count", "sent ByteArrayTest" }, events.Where(e => e.StartsWith("sent")));
 
-            int start = serverLog.ToString().Length;
+            int start = ServerLog().Length;
             client.ClientToServerParameters.SetValue("Count", 2);
             client.SendData();
             WaitFor(() => ServerLinesFrom(start).Contains("InitialValues = True"), 2000);
@@ -162,9 +171,9 @@ namespace DataClient.Tests
             events = new ConcurrentQueue<string>();
             StopServer();
 
-            Thread.Sleep(7000);
+            WaitFor(() => !client.IsAlive(), 9000);
+            Thread.Sleep(500);
             Assert.Contains("pb False", events);
-            Assert.False(client.IsAlive());
             Assert.DoesNotContain("gui False", events);
             Assert.Equal(ThreadStatus.Running, client.KeepAliveThreadStatus);
             Assert.Equal(ThreadStatus.Running, client.RecvThreadStatus);
