@@ -357,7 +357,6 @@ namespace DataClient
                     // Acknowledge connection will not listen
                     send_buffer = System.Text.Encoding.ASCII.GetBytes("ACK" + '\0');
                     bSocket.SendTo(send_buffer, send_buffer.Length, SocketFlags.None, endPoint);
-                    bSocket.Close();
 
                     IsRunning = true;
                     if (OnGUIEvent != null)
@@ -365,6 +364,7 @@ namespace DataClient
                         OnGUIEvent(this, new GUIEventArgs(true));
                     }
                 }
+                bSocket.Close();
 
                 ConnectThreadStatus = ThreadStatus.Dead;
             }
@@ -498,6 +498,7 @@ namespace DataClient
         /*=================================================*/
         private void DataRecvThread()
         {
+            UdpClient listenClient = null;
             try
             {
                 // The receive thread is started before IsRunning is set. It waits here until
@@ -508,7 +509,7 @@ namespace DataClient
                     Thread.Sleep(1);
                 }
 
-                UdpClient listenClient = new UdpClient((int)dataPortRecv);
+                listenClient = new UdpClient((int)dataPortRecv);
                 ByteArray buffer = new ByteArray();
                 RecvThreadStatus = ThreadStatus.Running;
                 while (RecvThreadStatus != ThreadStatus.Abort)
@@ -577,6 +578,7 @@ namespace DataClient
                     }
                 }
 
+                listenClient.Close();
                 RecvThreadStatus = ThreadStatus.Dying;
             }
             catch (ThreadAbortException e)
@@ -585,6 +587,8 @@ namespace DataClient
             }
             catch (Exception e)
             {
+                if (listenClient != null)
+                    listenClient.Close();
                 Console.WriteLine(e.ToString());
             }
 
@@ -752,14 +756,13 @@ namespace DataClient
                     ClientToServerParameters.GetParameterObject("InitialValues", ref param);
                     lenParam = param.ParameterToBuffer(buff, indexBuffU);
                     sendClient.Send(buff, kBufferSize);
+                    IsNewConnection = false;
                 }
                 ClientToServerParameters.IsOkToCollect(true);
-                // IsNewConnection is cleared even when collection was busy and nothing was sent,
-                // so the full resend happens only on the first call after connecting.
-                IsNewConnection = false;
             }
             catch (Exception e)
             {
+                ClientToServerParameters.IsOkToCollect(true);
                 MessageBox.Show(e.ToString() + "\n\nsendClient: " + sendClient.ToString() + "\nbuffer size: " + buff.Length + "\nbufferLen: " + lenParam);
             }
         }

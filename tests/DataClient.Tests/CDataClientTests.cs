@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using BindingProperties;
 using NamedParametersManager;
@@ -191,8 +192,18 @@ namespace DataClient.Tests
             Assert.False(client.GetInitialValuesReceived());
             Assert.All(new[] { client.ConnectThreadStatus, client.RecvThreadStatus, client.SendThreadStatus, client.KeepAliveThreadStatus }, status => Assert.Equal(ThreadStatus.Dead, status));
 
+            // The receive port is free again once the link is down.
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.ExclusiveAddressUse = true;
+                socket.Bind(new IPEndPoint(IPAddress.Any, 38004));
+            }
+
+            int start = ServerLog().Length;
             client.StartConnect();
             WaitFor(() => events.Contains("gui True") && client.GetInitialValuesReceived(), 5000);
+            // A new connection sends the whole set again, unchanged values too.
+            WaitFor(() => ServerLinesFrom(start).Contains("ByteArrayTest = 09-08"), 2000);
 
             client.Kill();
             Assert.True(client.tKeepAliveThread.Join(2000));
