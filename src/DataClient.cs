@@ -509,7 +509,7 @@ namespace DataClient
                     Thread.Sleep(1);
                 }
 
-                listenClient = new UdpClient((int)dataPortRecv);
+                listenClient = new UdpClient(dataPortRecv);
                 ByteArray buffer = new ByteArray();
                 RecvThreadStatus = ThreadStatus.Running;
                 while (RecvThreadStatus != ThreadStatus.Abort)
@@ -598,7 +598,7 @@ namespace DataClient
         private bool TryConnect(Socket socket, IPEndPoint endPoint)
         {
             byte[] buffer = new byte[1024];
-            EndPoint bTempServer = (EndPoint)endPoint;
+            EndPoint bTempServer = endPoint;
             try
             {
                 socket.ReceiveTimeout = 3000;
