@@ -383,7 +383,6 @@ namespace DataClient
             int recvCounter = 0;
             Stopwatch stopWatch = new Stopwatch();
             ParameterObject param = new ParameterObject();
-            byte[] buff = new byte[param.Length()];
 
             stopWatch.Reset();
             stopWatch.Start();
@@ -510,7 +509,6 @@ namespace DataClient
                 }
 
                 listenClient = new UdpClient(dataPortRecv);
-                ByteArray buffer = new ByteArray();
                 RecvThreadStatus = ThreadStatus.Running;
                 while (RecvThreadStatus != ThreadStatus.Abort)
                 {
@@ -556,11 +554,6 @@ namespace DataClient
                                         if (param.paramName == "InitialValues")
                                         {
                                             SetInitialValuesReceived(true);
-                                        }
-
-                                        if (param.paramName == "ByteArrayTest")
-                                        {
-                                            byte[] b = param.baValue;
                                         }
 
                                         if (OnRecvEvent != null)

@@ -9,11 +9,6 @@ namespace NamedParametersManager
     public enum CounterType { COUNTER_RECV, COUNTER_SEND };
 
     /*=================================================*/
-    public class ByteArray
-    {
-    }
-
-    /*=================================================*/
     /// <summary>
     /// One named parameter and its wire form. Every entry is Length() bytes: the name in NameSize
     /// ASCII bytes padded with zeros, the value kind (a TypeCode), the changed flag, then the
