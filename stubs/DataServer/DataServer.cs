@@ -1,7 +1,7 @@
 // STAND-IN for the real data server, which is outside code and can't be had here. It answers the
 // REQ/ACK handshake on the connect port, prints every entry a client sends, and every 100 ms sends
 // that client KeepAlive, each value it has received back under the same name, and InitialValues
-// last, so that CDataClient's jobs can run on one machine.
+// last, so that CDataClient can run against it on one machine.
 using System;
 using System.IO;
 using System.Net;

@@ -13,7 +13,7 @@ using Xunit;
 namespace DataClient.Tests
 {
     /// <summary>
-    /// Each job of CDataClient against the stand-in server at 127.0.0.2, one test at a time.
+    /// CDataClient against the stand-in server at 127.0.0.2, one test at a time.
     /// </summary>
     public class CDataClientTests : IDisposable
     {
